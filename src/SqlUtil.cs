@@ -38,8 +38,9 @@ namespace MinoTia.WSEventing.DAL
 
             // The first table name chooses the adapter; the remaining names only serve as mappings
             // for additional result sets.
-            SqlDataAdapter dataAdapter = Util.GetDataAdapter(
-                stringRepresentation, tableNameParameters[0]);
+            SqlDataAdapter dataAdapter = cyteTra.AdapterRepository
+                .AdapterRepository.Instance(_configurationPath)
+                .GetDataAdapter(stringRepresentation, tableNameParameters[0]);
 
             if (dataAdapter.SelectCommand.Parameters.Count > 0)
             {
