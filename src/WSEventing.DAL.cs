@@ -20,7 +20,7 @@ namespace MinoTia.WSEventing.DAL
 
         /// <summary>
         /// One instance is cached per configuration path, and a cached instance lives for the rest
-        /// of the process. The dictionary has no locking.
+        /// of the process. The dictionary is read and written under a lock on itself.
         /// </summary>
         static Dictionary<string, WSEventingDAL> _dals = new Dictionary<string, WSEventingDAL>();
 
@@ -39,13 +39,16 @@ namespace MinoTia.WSEventing.DAL
             // and Instance(thatPath) share the same cached object.
             if (string.IsNullOrEmpty(configuration))
                 configuration = ConfigurationManager.GetCurrentServiceConfiguration().FilePath;
-            if (!_dals.ContainsKey(configuration))
+            lock (_dals)
             {
+                if (!_dals.ContainsKey(configuration))
+                {
 
-                WSEventingDAL dal = new WSEventingDAL(configuration);
-                _dals.Add(configuration, dal);
+                    WSEventingDAL dal = new WSEventingDAL(configuration);
+                    _dals.Add(configuration, dal);
+                }
+                return _dals[configuration];
             }
-            return _dals[configuration];
 
         }
         /// <summary>

@@ -28,15 +28,19 @@ namespace cyteTra.AdapterRepository
         }
 
         /// <summary>
-        /// Gets the repository of the configuration file at configurationPath, read once.
+        /// Gets the repository of the configuration file at configurationPath, read once, under a
+        /// lock on the dictionary.
         /// </summary>
         public static AdapterRepository Instance(string configurationPath)
         {
-            if (!_repositories.ContainsKey(configurationPath))
+            lock (_repositories)
             {
-                _repositories.Add(configurationPath, new AdapterRepository(configurationPath));
+                if (!_repositories.ContainsKey(configurationPath))
+                {
+                    _repositories.Add(configurationPath, new AdapterRepository(configurationPath));
+                }
+                return _repositories[configurationPath];
             }
-            return _repositories[configurationPath];
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Example;
 using MinoTia.WSEventing.DAL;
 using Xunit;
@@ -73,6 +74,27 @@ namespace Tests
         {
             Assert.Same(_dal, WSEventingDAL.Instance(_configuration));
             Assert.NotSame(_dal, WSEventingDAL.Instance(StandIn.Root + "/tests/Missing.config"));
+
+            // Threads that ask at once for a new configuration's DAL all get the same one.
+            Barrier barrier = new Barrier(4);
+            Task<WSEventingDAL[]>[] threads = Enumerable.Range(0, barrier.ParticipantCount).Select(_ => Task.Factory.StartNew(() =>
+            {
+                WSEventingDAL[] dals = new WSEventingDAL[10000];
+                try
+                {
+                    for (int i = 0; i < dals.Length; i++)
+                    {
+                        barrier.SignalAndWait();
+                        dals[i] = WSEventingDAL.Instance(StandIn.Root + "/tests/New" + i + ".config");
+                    }
+                }
+                finally
+                {
+                    barrier.RemoveParticipant();
+                }
+                return dals;
+            }, TaskCreationOptions.LongRunning)).ToArray();
+            Assert.All(threads, thread => Assert.Equal(threads[0].Result, thread.Result));
         }
 
         [Fact]
