@@ -32,7 +32,7 @@ namespace MinoTia.WSEventing.DAL
             // adapter.
             string stringRepresentation = dsData.ToString();
             
-            string[] tableNameParameters = cyteTra.AdapterRepository
+            string[] tableNames = cyteTra.AdapterRepository
                 .AdapterRepository.Instance(_configurationPath)
                 .GetTableNames(stringRepresentation);
 
@@ -40,7 +40,7 @@ namespace MinoTia.WSEventing.DAL
             // for additional result sets.
             SqlDataAdapter dataAdapter = cyteTra.AdapterRepository
                 .AdapterRepository.Instance(_configurationPath)
-                .GetDataAdapter(stringRepresentation, tableNameParameters[0]);
+                .GetDataAdapter(stringRepresentation, tableNames[0]);
 
             if (dataAdapter.SelectCommand.Parameters.Count > 0)
             {
@@ -56,13 +56,13 @@ namespace MinoTia.WSEventing.DAL
                 }
             }
             
-            for (int j = 0; j < tableNameParameters.Length; j++)
+            for (int j = 0; j < tableNames.Length; j++)
             {
                 // Fill names the result sets "Table", "Table1", "Table2" and so on, in order.
                 // Mapping them to the configured names by position means the adapter's select must
                 // return its result sets in the same order as GetTableNames lists them.
                 dataAdapter.TableMappings.Add("Table"
-                    + (j == 0 ? "" : j.ToString()), tableNameParameters[j]);
+                    + (j == 0 ? "" : j.ToString()), tableNames[j]);
             }
 
             // Remember the adapter's timeout so the finally block can restore it even when Fill
@@ -94,9 +94,9 @@ namespace MinoTia.WSEventing.DAL
             {
                 string stringRepresentation = dsData.ToString();
                 // retrieve the table names
-                string[] tableNameParameters = cyteTra.AdapterRepository.AdapterRepository.Instance(_configurationPath).GetTableNames(stringRepresentation);
+                string[] tableNames = cyteTra.AdapterRepository.AdapterRepository.Instance(_configurationPath).GetTableNames(stringRepresentation);
 
-                SqlDataAdapter dataAdapter = cyteTra.AdapterRepository.AdapterRepository.Instance(_configurationPath).GetDataAdapter(stringRepresentation, tableNameParameters[0]);
+                SqlDataAdapter dataAdapter = cyteTra.AdapterRepository.AdapterRepository.Instance(_configurationPath).GetDataAdapter(stringRepresentation, tableNames[0]);
 
                 if (dataAdapter.SelectCommand.Parameters.Count > 0)
                 {
@@ -108,9 +108,9 @@ namespace MinoTia.WSEventing.DAL
                 }
 
                 // load the data
-                for (int j = 0; j < tableNameParameters.Length; j++)
+                for (int j = 0; j < tableNames.Length; j++)
                 {
-                    dataAdapter.TableMappings.Add("Table" + (j == 0 ? "" : j.ToString()), tableNameParameters[j]);
+                    dataAdapter.TableMappings.Add("Table" + (j == 0 ? "" : j.ToString()), tableNames[j]);
                 }
 
                 dataAdapter.Fill(dsData);
@@ -125,9 +125,9 @@ namespace MinoTia.WSEventing.DAL
 
                     string stringRepresentation = dsData.ToString();
                     // retrieve the table names
-                    string[] tableNameParameters = cyteTra.AdapterRepository.AdapterRepository.Instance(_configurationPath).GetTableNames(stringRepresentation);
+                    string[] tableNames = cyteTra.AdapterRepository.AdapterRepository.Instance(_configurationPath).GetTableNames(stringRepresentation);
 
-                    SqlDataAdapter dataAdapter = cyteTra.AdapterRepository.AdapterRepository.Instance(_configurationPath).GetDataAdapter(stringRepresentation, tableNameParameters[0]);
+                    SqlDataAdapter dataAdapter = cyteTra.AdapterRepository.AdapterRepository.Instance(_configurationPath).GetDataAdapter(stringRepresentation, tableNames[0]);
 
                     if (dataAdapter.SelectCommand.Parameters.Count > 0)
                     {
@@ -139,9 +139,9 @@ namespace MinoTia.WSEventing.DAL
                     }
 
                     // load the data
-                    for (int j = 0; j < tableNameParameters.Length; j++)
+                    for (int j = 0; j < tableNames.Length; j++)
                     {
-                        dataAdapter.TableMappings.Add("Table" + (j == 0 ? "" : j.ToString()), tableNameParameters[j]);
+                        dataAdapter.TableMappings.Add("Table" + (j == 0 ? "" : j.ToString()), tableNames[j]);
                     }
 
                     dataAdapter.Fill(dsData);
