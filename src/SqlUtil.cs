@@ -194,7 +194,7 @@ namespace MinoTia.WSEventing.DAL
             
         }
 
-        internal void ExecuteUpdate(List<DataSet> _dSetsData)
+        internal void ExecuteUpdate(List<DataSet> dataSets)
         {
             TransactionScope ts = null;
             try
@@ -205,7 +205,7 @@ namespace MinoTia.WSEventing.DAL
                 // All datasets share one transaction, so a failure in any dataset rolls back the
                 // changes already sent for earlier ones. An empty list commits nothing and
                 // returns.
-                foreach (DataSet ds in _dSetsData)
+                foreach (DataSet ds in dataSets)
                 {
                     string stringRepresentation = ds.ToString();
                     // retrieve the table names
