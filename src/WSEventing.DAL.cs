@@ -44,8 +44,7 @@ namespace MinoTia.WSEventing.DAL
                 if (!_dals.ContainsKey(configuration))
                 {
 
-                    WSEventingDAL dal = new WSEventingDAL(configuration);
-                    _dals.Add(configuration, dal);
+                    _dals.Add(configuration, new WSEventingDAL(configuration));
                 }
                 return _dals[configuration];
             }
