@@ -57,7 +57,7 @@ namespace MinoTia.WSEventing.DAL
         /// If there is more than one CRUD statement within the same dataset
         /// this will throw exceptions at the first statement.
         /// </summary>
-        /// <param name="dataSet"></param>
+        /// <param name="parameters"></param>
         /// <returns></returns>
         public D GetData<D, P>(P parameters)
             where D : DataSet, new()
